@@ -4,18 +4,19 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Screenshots.Store.Provider;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Screenshots.Store.Provider;
 
 namespace Shared.ScreenshotStorage.LocalDisk
 {
   public class LocalDiskScreenshotStoreProvider : IScreenshotStoreProvider
   {
     /// <summary>
-    /// HResult compared against IOException.HResult to tell a non-empty folder apart from other IO
-    /// failures when deleting with OnlyIfEmpty.
+    /// HResults compared against IOException.HResult to tell a non-empty folder apart from other IO
+    /// failures when deleting with OnlyIfEmpty: the Windows code and Linux's ENOTEMPTY.
     /// </summary>
     private const int ERR_DIR_NOT_EMPTY = unchecked((int)0x80070091);
+    private const int ENOTEMPTY = 39;
 
     public Task InitializeAsync(CancellationToken cancellationToken)
     {     
@@ -52,9 +53,8 @@ namespace Shared.ScreenshotStorage.LocalDisk
       // returns null for a root path, which is rejected here.
       Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path) ?? throw new InvalidOperationException("Invalid path"));
 
-      // OpenWrite does not truncate, so writing shorter content over an existing file keeps the
-      // old trailing bytes.
-      return File.OpenWrite(path);
+      // Create truncates an existing file, so shorter content leaves no old trailing bytes.
+      return File.Create(path);
     }
 
     public async Task DeleteDirectoryAsync(string path, DeleteDirectoryCondition condition, CancellationToken cancellationToken)
@@ -76,7 +76,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
           // that case is swallowed, and only for OnlyIfEmpty.
           Directory.Delete(path, recursive: condition == DeleteDirectoryCondition.Recursive);
         }
-        catch (IOException ex) when (condition == DeleteDirectoryCondition.OnlyIfEmpty && ex.HResult == ERR_DIR_NOT_EMPTY)
+        catch (IOException ex) when (condition == DeleteDirectoryCondition.OnlyIfEmpty && (ex.HResult == ERR_DIR_NOT_EMPTY || ex.HResult == ENOTEMPTY))
         {
           // normal if dir wasn't empty
         }
