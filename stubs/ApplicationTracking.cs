@@ -1,5 +1,6 @@
 // Stand-in for the tracker host's plug-in API: what a tracker plug-in implements and is handed.
 using System;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
@@ -15,6 +16,14 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
     public interface IDocumentRetreiver
     {
         DocumentInfo GetDocument(ApplicationInfo application);
+    }
+
+    /// <summary>
+    /// Tells the host the status of a window, for instance that a browser window is private.
+    /// </summary>
+    public interface IApplicationStatusProvider
+    {
+        ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle);
     }
 
     public enum DocumentCacheOption
@@ -47,5 +56,31 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public int? ProcessId { get; set; }
         public string Product { get; set; }
         public string Filename { get; set; }
+    }
+}
+
+namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
+{
+    public enum ApplicationStatus
+    {
+        Public,
+        Private
+    }
+
+    public enum ApplicationStatusPriority
+    {
+        Low
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class ApplicationStatusProviderAttribute : Attribute
+    {
+        public ApplicationStatusPriority ApplicationStatusPriority { get; set; }
+    }
+
+    public class ActiveProcess
+    {
+        public string ProcessName { get; set; }
+        public int? ProcessId { get; set; }
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in for the host's shared library: the helpers that the parts call.
+using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
@@ -10,5 +12,52 @@ namespace Oblatix.ManicTime.Shared.Helpers
         /// Awaiting this always yields, so the rest of the caller runs after its task was returned.
         /// </summary>
         public static YieldAwaitable ForceYielding() => Task.Yield();
+    }
+
+    /// <summary>
+    /// Answers an entry until it is older than the time to live, then drops it.
+    /// </summary>
+    public class LruCache<TKey, TValue>
+    {
+        private readonly TimeSpan _timeToLive;
+        private readonly Dictionary<TKey, (TValue Value, long Stored)> _entries = new();
+
+        public LruCache(TimeSpan timeToLive)
+        {
+            _timeToLive = timeToLive;
+        }
+
+        public TValue this[TKey key]
+        {
+            set
+            {
+                lock (_entries)
+                    _entries[key] = (value, Environment.TickCount64);
+            }
+        }
+
+        public TValue GetValueOrDefault(TKey key)
+        {
+            lock (_entries)
+            {
+                if (!_entries.TryGetValue(key, out var entry))
+                    return default;
+                if (Environment.TickCount64 - entry.Stored <= _timeToLive.TotalMilliseconds)
+                    return entry.Value;
+                _entries.Remove(key);
+                return default;
+            }
+        }
+    }
+
+    public static class UriParserHelper
+    {
+        /// <summary>
+        /// The text as an absolute address with a host, or null where it is none.
+        /// </summary>
+        public static Uri TryParse(string value)
+        {
+            return Uri.TryCreate(value, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host) ? uri : null;
+        }
     }
 }
