@@ -6,6 +6,33 @@ using System.Threading.Tasks;
 
 namespace Oblatix.ManicTime.Shared.Helpers
 {
+    public static class EnumerableExtensions
+    {
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+
+    public static class TypeExtensions
+    {
+        public static bool ImplementsInterface<T>(this Type type) => typeof(T).IsInterface && typeof(T).IsAssignableFrom(type);
+    }
+
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// The first length characters, or the whole string where it is shorter.
+        /// </summary>
+        public static string Left(this string value, int length) => value.Substring(0, Math.Min(length, value.Length));
+
+        /// <summary>
+        /// Null-safe: null equals only null.
+        /// </summary>
+        public static bool EqualsIgnoringCase(this string value, string other) => string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+    }
+
     public static class TaskHelper
     {
         /// <summary>

@@ -1,5 +1,6 @@
 // Stand-in for the host's shared library: the application log.
 using System;
+using System.IO;
 
 namespace Oblatix.ManicTime.Shared.Logging
 {
@@ -19,5 +20,28 @@ namespace Oblatix.ManicTime.Shared.Logging
         public static void WriteError(Exception ex) => Write("ERROR", ex.ToString());
 
         private static void Write(string level, string message) => Writer?.Invoke($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}");
+    }
+}
+
+namespace Oblatix.ManicTime.Shared.Logging
+{
+    /// <summary>
+    /// Appends each line to the log file, creating its folder first.
+    /// </summary>
+    public class FileLoggerWriter
+    {
+        public FileLoggerWriter(string path)
+        {
+            Path = path;
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+        }
+
+        public string Path { get; }
+
+        public void WriteLine(string line)
+        {
+            lock (this)
+                File.AppendAllText(Path, line + Environment.NewLine);
+        }
     }
 }

@@ -18,8 +18,9 @@ namespace ManicTime.Client.Mtc.Linux
             commandTypes.Each(t => builder.RegisterType(t));
 
             // The factory resolves commands lazily through the component context, so each Create
-            // call gets a type registered just above.
-            builder.Register(c => new CommandFactory(commandTypes, t => c.Resolve(t))).SingleInstance();
+            // call gets a type registered just above. The lambda's own context ends with this
+            // resolve, so the lasting one is resolved from it.
+            builder.Register(c => { var context = c.Resolve<IComponentContext>(); return new CommandFactory(commandTypes, t => context.Resolve(t)); }).SingleInstance();
         }
 
         private Type[] FindCommandTypes(System.Reflection.Assembly assembly)

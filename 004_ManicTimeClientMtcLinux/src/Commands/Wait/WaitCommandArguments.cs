@@ -84,9 +84,7 @@ namespace ManicTime.Client.Mtc.Linux.Commands.Wait
                 }
             }
 
-            // Overrides an earlier "Invalid process ID list" error as well, since ProcessIds stays
-            // null then.
-            if (ProcessIds == null || ProcessIds.Length == 0)
+            if (Error == null && (ProcessIds == null || ProcessIds.Length == 0))
             {
                 Error = "Missing process ID list";
             }
