@@ -88,3 +88,24 @@ namespace Oblatix.ManicTime.Shared.Helpers
         }
     }
 }
+
+namespace Oblatix.ManicTime.Shared
+{
+    public static class ResourceHelper
+    {
+        /// <summary>
+        /// The text of the calling assembly's embedded resource whose name ends with name; where
+        /// several do, the one whose name is shortest.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string GetStringResource(string name)
+        {
+            var assembly = System.Reflection.Assembly.GetCallingAssembly();
+            var resourceName = System.Linq.Enumerable.MinBy(
+                System.Linq.Enumerable.Where(assembly.GetManifestResourceNames(), n => n == name || n.EndsWith("." + name)), n => n.Length)
+                ?? throw new System.IO.FileNotFoundException("Embedded resource not found: " + name);
+            using var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(resourceName)!);
+            return reader.ReadToEnd();
+        }
+    }
+}
