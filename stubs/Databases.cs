@@ -20,7 +20,8 @@ namespace Oblatix.ManicTime.Shared.Databases
 
     public enum DatabaseUpdateComponents
     {
-        ScreenshotReport
+        ScreenshotReport,
+        ActivityReport
     }
 
     public static class DbVersions

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.WebSockets;
@@ -35,10 +36,17 @@ public class SocketPluginTests(SocketPluginFixture plugin) : IClassFixture<Socke
     [Fact]
     public async Task AnswersThePageABrowserSent()
     {
-        using var socket = new ClientWebSocket();
-        await socket.ConnectAsync(new Uri("ws://127.0.0.1:42870/manictime-document"), CancellationToken.None);
+        // As a browser extension does, the page goes to each port of the range that answers.
         var message = "{\"ProcessName\":\"Chrome\",\"Title\":\"Page\",\"DocumentType\":\"ManicTime/WebSites\",\"Document\":\"https://www.example.com/a?b=1\"}";
-        await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+        var sockets = new List<ClientWebSocket>();
+        for (var port = 42870; port < 42880; port++)
+        {
+            var socket = new ClientWebSocket();
+            if (await Record.ExceptionAsync(() => socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/manictime-document"), CancellationToken.None)) != null)
+                continue;
+            sockets.Add(socket);
+            await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
 
         var application = new ApplicationInfo { ProcessName = "google-chrome", WindowTitle = "Page - Google Chrome" };
         var document = _retriever.GetDocument(application);
@@ -49,6 +57,7 @@ public class SocketPluginTests(SocketPluginFixture plugin) : IClassFixture<Socke
         Assert.Equal("www.example.com", document.DocumentGroupName);
         Assert.Equal("ManicTime/WebSites", document.DocumentType);
         Assert.Equal("Page", document.Title);
+        sockets.ForEach(socket => socket.Dispose());
     }
 
     [Fact]

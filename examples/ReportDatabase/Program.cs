@@ -8,6 +8,9 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DatabaseInitialization.Sql;
 using Oblatix.ManicTime.Shared.DatabaseRegistry;
 using Oblatix.ManicTime.Shared.Databases;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport.Sql;
+using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Screenshots.Reporting;
 using Oblatix.ManicTime.Shared.Time;
 using ReportDatabase;
@@ -19,12 +22,13 @@ builder.RegisterInstance(new GlobalAppSettings().Defaults.Update("paths.dataDir"
 foreach (var type in typeof(SqliteScreenshotReportDatabaseServiceProvider).Assembly.GetTypes()
              .Where(t => t.GetCustomAttributes(typeof(DatabaseServiceProviderAttribute), false).Length > 0))
     ((IDatabaseServiceProvider)Activator.CreateInstance(type)!).RegisterServices(builder);
+ActivityReportHost.Register(builder);
 using var container = builder.Build();
 
 foreach (var updater in container.Resolve<IEnumerable<DatabaseUpdater>>())
 {
     var applied = updater.Update();
-    Console.WriteLine("schema scripts applied: " + (applied.Length == 0 ? "none" : string.Join(", ", applied.AsEnumerable())));
+    Console.WriteLine("schema versions applied: " + (applied.Length == 0 ? "none" : string.Join(", ", applied.AsEnumerable())));
 }
 
 var screenshots = container.Resolve<SqlScreenshotReportDatabase>();
@@ -60,3 +64,35 @@ while (connection.Execute(sql.CollectScreenshotGarbageSql(), report) > 0)
 {
 }
 Print("after collecting report 1", connection.Rows("select ReportId, Sequence from " + sql.ScreenshotTable.Name));
+
+var activities = container.Resolve<ISqlActivityReportDatabaseProvider>();
+var entities = container.Resolve<ISqlEntityReportDatabaseProvider>();
+foreach (var table in connection.Rows("select name from sqlite_master where type = 'table' and name like 'Ar\\_%' escape '\\'"))
+    connection.Execute("delete from " + table);
+ActivityReportHost.StoreReport(connection, activities, entities);
+string[] reports = ["R1"];
+var r1 = new DbQueryParameter("R1", 1);
+var order = new ActivityReader.EnumerateActivitiesOrder(ActivityReader.EnumerateActivitiesOrderField.ActivityStartTime, ActivityReader.EnumerateActivitiesOrderDirection.Ascending);
+string[] Names(string[] rows) => rows.Select(r => string.Join(" | ", r.Split(" | ").Skip(1).Take(4).Concat(r.Split(" | ").Skip(9).Take(3)))).ToArray();
+Print("activities 2026-12-07 to 2026-12-10 (hour table), no drafts", Names(connection.Rows(
+    activities.GetActivitiesSql(reports, new DateTime(2026, 12, 7), new DateTime(2026, 12, 10), order, ActivityReader.ActivityStatusFilter.ExcludeDrafts),
+    r1, new DbQueryParameter("FromHour", "2026-12-07 00:00:00"), new DbQueryParameter("ToHour", "2026-12-10 00:00:00"))));
+Print("activities 2026-11-01 to 2026-12-31, all statuses", Names(connection.Rows(
+    activities.GetActivitiesSql(reports, new DateTime(2026, 11, 1), new DateTime(2026, 12, 31), order, ActivityReader.ActivityStatusFilter.All),
+    r1, new DbQueryParameter("FromTime", "2026-11-01 00:00:00"), new DbQueryParameter("ToTime", "2026-12-31 00:00:00"))));
+Print("first activity", connection.Rows(activities.GetFirstOrLastActivitySql(false, new FirstActivityOrder(ActivityField.StartTime)), report));
+Print("last activity", connection.Rows(activities.GetFirstOrLastActivitySql(false, new FirstActivityOrder(ActivityField.EndTime)), report));
+var december = new Dictionary<TableHourQueryKey, Tuple<DbQueryParameter, DbQueryParameter>[]>
+{
+    [new TableHourQueryKey(ActivityReportTimeGrouping.ByHour, "")] = [Tuple.Create(new DbQueryParameter("From", "2026-12-01 00:00:00"), new DbQueryParameter("To", "2027-01-01 00:00:00"))]
+};
+DbQueryParameter[] decemberParameters = [new("From", "2026-12-01 00:00:00"), new("To", "2027-01-01 00:00:00")];
+var shift = new DayStartShift(4);
+Print("December total seconds", connection.Rows(activities.GetTotalHoursSql([1], 0, december, null, null, shift), decemberParameters));
+Print("December top groups (common id, seconds)", connection.Rows(activities.GetTopGroupsSql([1], [0], 10, december, null, null, shift, null), decemberParameters));
+Print("December by day, day starting at 04:00 (common id, day, seconds)", connection.Rows(activities.GetTotalSecondsByReportDaySql([1], null, 0, december, ReportQueries.GroupByTime.Day, DayOfWeek.Monday, null, shift), decemberParameters));
+Print("December by week from Monday (common id, week, seconds)", connection.Rows(activities.GetTotalSecondsByReportDaySql([1], null, 0, december, ReportQueries.GroupByTime.Week, DayOfWeek.Monday, null, shift), decemberParameters));
+Print("December tag list times (seconds, common id)", connection.Rows(activities.GetQueryTimesSql([1], null, null, december, null, null, null, shift), decemberParameters));
+Print("groups", connection.Rows(entities.GetGroupsSql(["GroupId", "Key", "Name", "CommonId"], null, null, null), report));
+Print("group lists", connection.Rows(entities.GetGroupListsSql(null, null), report));
+Print("group list items", connection.Rows(entities.GetGroupListItemsSql(null), report));

@@ -133,13 +133,13 @@ namespace Shared.Storage.Sqlite.Reporting.ActivityReport
 			// subquery would return null for every other row and set its TotalSeconds to null.
 			return $"update {GetGroupTimeTableName(ActivityReportTimeGrouping.ByYear, reportGroupType)} set TotalSeconds = TotalSeconds - " +
 					"(select TotalSeconds " +
-						$"from(   select ReportId, Hour, DayOfWeek, CommonId, sum(TotalSeconds) TotalSeconds   from   (       select ReportId, datetime(date(@minTimeYear), time(Hour)) Hour, case when strftime('%w', Hour) = 0 then 7 else strftime('%w', Hour) end DayOfWeek, CommonId, TotalSeconds      from {GetGroupTimeTableName(ActivityReportTimeGrouping.ByHour, reportGroupType)}       where ReportId = @ReportId and Hour < datetime(@minTime) and  Hour >= @minTimeYear   )   group by ReportId, Hour, DayOfWeek, CommonId)" +
+						$"from(   select ReportId, Hour, DayOfWeek, CommonId, sum(TotalSeconds) TotalSeconds   from   (       select ReportId, datetime(date(@minTimeYear), time(Hour)) Hour, case when strftime('%w', Hour) = '0' then 7 else strftime('%w', Hour) end DayOfWeek, CommonId, TotalSeconds      from {GetGroupTimeTableName(ActivityReportTimeGrouping.ByHour, reportGroupType)}       where ReportId = @ReportId and Hour < datetime(@minTime) and  Hour >= @minTimeYear   )   group by ReportId, Hour, DayOfWeek, CommonId)" +
 						"t where t.ReportId = " +
 						$"{GetGroupTimeTableName(ActivityReportTimeGrouping.ByYear, reportGroupType)}.ReportId and t.Hour = " +
 						$"{GetGroupTimeTableName(ActivityReportTimeGrouping.ByYear, reportGroupType)}.Hour and t.DayOfWeek = " +
 						$"{GetGroupTimeTableName(ActivityReportTimeGrouping.ByYear, reportGroupType)}.DayOfWeek " +
 						" and t.CommonId = " +
-						$"{GetGroupTimeTableName(ActivityReportTimeGrouping.ByYear, reportGroupType)}.CommonId) where(ReportId, Hour, DayOfWeek, CommonId) in (   select ReportId, datetime(date(@minTimeYear), time(Hour)) Hour,        case when strftime('%w', Hour) = 0 then 7 else strftime('%w', Hour) end DayOfWeek, CommonId  " +
+						$"{GetGroupTimeTableName(ActivityReportTimeGrouping.ByYear, reportGroupType)}.CommonId) where(ReportId, Hour, DayOfWeek, CommonId) in (   select ReportId, datetime(date(@minTimeYear), time(Hour)) Hour,        case when strftime('%w', Hour) = '0' then 7 else strftime('%w', Hour) end DayOfWeek, CommonId  " +
 						$"from {GetGroupTimeTableName(ActivityReportTimeGrouping.ByHour, reportGroupType)}   where ReportId = @ReportId and Hour < datetime(@minTime) and Hour >= @minTimeYear)";
 		}
 

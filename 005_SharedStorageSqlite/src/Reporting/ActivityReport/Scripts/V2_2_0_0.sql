@@ -1,0 +1,4 @@
+create table {tablePrefix}ApplicationByYear (ReportId integer not null, Hour text not null, DayOfWeek integer not null, CommonId integer not null, TotalSeconds integer not null, primary key (ReportId, Hour, DayOfWeek, CommonId));
+create table {tablePrefix}DocumentByYear (ReportId integer not null, Hour text not null, DayOfWeek integer not null, CommonId integer not null, TotalSeconds integer not null, primary key (ReportId, Hour, DayOfWeek, CommonId));
+create table {tablePrefix}TagByYear (ReportId integer not null, Hour text not null, DayOfWeek integer not null, CommonId integer not null, TotalSeconds integer not null, primary key (ReportId, Hour, DayOfWeek, CommonId));
+create table {tablePrefix}TagListByYear (ReportId integer not null, Hour text not null, DayOfWeek integer not null, CommonId integer not null, TotalSeconds integer not null, primary key (ReportId, Hour, DayOfWeek, CommonId));

@@ -1,0 +1,2 @@
+alter table {tablePrefix}Activity add column SourceId text;
+alter table {tablePrefix}Activity add column Other text;

@@ -1,0 +1,1 @@
+create table {tablePrefix}Category (CategoryId integer primary key, Name text);

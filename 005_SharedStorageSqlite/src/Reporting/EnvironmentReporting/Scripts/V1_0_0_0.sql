@@ -1,0 +1,1 @@
+create table {tablePrefix}Environment (EnvironmentId text primary key, OperatingSystem text);

@@ -1,0 +1,4 @@
+drop table {tablePrefix}GroupListItem;
+drop table {tablePrefix}GroupList;
+drop table {tablePrefix}Group;
+drop table {tablePrefix}Timeline;

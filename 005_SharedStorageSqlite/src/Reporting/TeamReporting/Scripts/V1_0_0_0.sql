@@ -1,0 +1,1 @@
+create table {tablePrefix}Team (TeamId integer primary key, Name text);

@@ -1,0 +1,1 @@
+create table {tablePrefix}User (UserId integer primary key, Name text);
