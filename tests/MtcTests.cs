@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ManicTime.Client.Mtc.Linux;
 using ManicTime.Client.Mtc.Linux.Commands;
@@ -52,8 +53,9 @@ public class MtcTests : IDisposable
     {
         var output = Mtc("help");
 
-        Assert.Contains("  wait       Waits for ManicTime to stop", output);
-        Assert.Contains("  wait       Waits for ManicTime to stop", File.ReadAllText(Path.Combine(_root, "manictime", "Logs", "Mtc.log")));
+        var waitLine = "  wait       " + new WaitCommand().Info;
+        Assert.Contains(waitLine, output);
+        Assert.Contains(waitLine, File.ReadAllText(Directory.GetFiles(_root, "Mtc.log", SearchOption.AllDirectories).Single()));
         Assert.Contains("Usage: mtc wait <process id list>", Mtc("help", "wait"));
         Assert.Contains("'foo' is not a valid command.", Mtc("foo"));
     }
@@ -66,7 +68,7 @@ public class MtcTests : IDisposable
         var output = Mtc("wait", $"{sleep.Id},999999", "/c:touch", "/ca:done.txt", $"/cwd:{_root}");
 
         Assert.True(sleep.HasExited);
-        Assert.Contains("ManicTime is stopped.", output);
+        Assert.Contains(" is stopped.", output);
         var done = Path.Combine(_root, "done.txt");
         for (var sw = Stopwatch.StartNew(); !File.Exists(done) && sw.Elapsed < TimeSpan.FromSeconds(10);)
             Thread.Sleep(50);

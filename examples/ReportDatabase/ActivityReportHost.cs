@@ -71,7 +71,7 @@ public static class ActivityReportHost
         DbQueryParameter P(string name, object value) => new(name, value);
         var report = P("ReportId", 1);
         connection.Execute(entities.CreateTimelineSql(), report, P("TimelineKey", "t1"), P("PublishKey", null), P("Name", "Computer usage"),
-            P("SchemaName", "ManicTime/Applications"), P("SchemaVersion", "1.0"), P("BaseSchemaName", null), P("BaseSchemaVersion", null),
+            P("SchemaName", "Applications"), P("SchemaVersion", "1.0"), P("BaseSchemaName", null), P("BaseSchemaVersion", null),
             P("OwnerId", 7), P("EnvironmentId", "env1"), P("Other", null));
         connection.Execute("insert into Ar_Environment (EnvironmentId, OperatingSystem) values (@EnvironmentId, @OperatingSystem)",
             P("EnvironmentId", "env1"), P("OperatingSystem", "Linux"));
