@@ -50,6 +50,6 @@ namespace Oblatix.ManicTime.Shared.AppSettings
         /// <summary>
         /// The logs folder, under the data folder.
         /// </summary>
-        public static string LogsDir(this IGlobalAppSettingsSnapshot snapshot) => Path.Combine(snapshot.DataDir(), snapshot["paths.logsDir"] ?? "Logs");
+        public static string LogsDir(this IGlobalAppSettingsSnapshot snapshot) => Path.Combine(snapshot.DataDir(), snapshot["paths.logsDir"]);
     }
 }
