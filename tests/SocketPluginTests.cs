@@ -41,10 +41,15 @@ public class SocketPluginTests(SocketPluginFixture plugin) : IClassFixture<Socke
         var sockets = new List<ClientWebSocket>();
         for (var port = 42870; port < 42880; port++)
         {
+            var uri = new Uri($"ws://127.0.0.1:{port}/manictime-document");
             var socket = new ClientWebSocket();
-            if (await Record.ExceptionAsync(() => socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/manictime-document"), CancellationToken.None)) != null)
+            if (await Record.ExceptionAsync(() => socket.ConnectAsync(uri, CancellationToken.None)) != null)
                 continue;
             sockets.Add(socket);
+            // A web page's connection is refused, so it can't replace what the extension sends.
+            using var page = new ClientWebSocket();
+            page.Options.SetRequestHeader("Origin", "https://www.example.com");
+            await Assert.ThrowsAsync<WebSocketException>(() => page.ConnectAsync(uri, CancellationToken.None));
             await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
         }
 

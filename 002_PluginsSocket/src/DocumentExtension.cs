@@ -9,6 +9,8 @@ namespace Plugins.Socket
         public DocumentExtension()
         {
             IgnoreExtensions = true;
+            // Only browser extensions (or local programs, which send no origin) may connect; a web page's origin is refused.
+            OriginValidator = origin => origin == null || origin.StartsWith("chrome-extension://") || origin.StartsWith("moz-extension://");
         }
 
         protected override void OnMessage(MessageEventArgs e)
