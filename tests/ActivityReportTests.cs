@@ -15,6 +15,7 @@ using Oblatix.ManicTime.Shared.Reporting.ActivityReport.Sql;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Time;
 using ReportDatabase;
+using Shared.Storage.Sqlite.Reporting;
 using Xunit;
 using static ReportDatabase.ActivityReportHost;
 using Filter = Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader.ActivityStatusFilter;
@@ -88,6 +89,9 @@ public class ActivityReportTests : IDisposable
         _connection.Execute(_sql.DeleteActivitySql(), Report, new("ActivityId", 2));
         _connection.Execute(_sql.DeleteActivitySql(), Report, new("ActivityId", 4));
         Assert.Equal(["2"], _connection.Rows(_entities.GetUnreferencedGroupsSql(), Report));
+        // Another prefix names other tables.
+        _connection.Execute("create table Xr_Group (GroupId, ReportId); create table Xr_Activity (GroupId, ReportId); insert into Xr_Group values (5, 1)");
+        Assert.Equal(["5"], _connection.Rows(new SqliteEntityReportDatabaseProvider("Xr_").GetUnreferencedGroupsSql(), Report));
     }
 
     [Fact]

@@ -178,9 +178,8 @@ public class SqliteEntityReportDatabaseProvider : ISqlEntityReportDatabaseProvid
 
     public string GetUnreferencedGroupsSql()
     {
-        // The table names here are written out in full rather than built from the prefix.
         return
-            "select g.GroupId from ar_group g where g.reportid = @ReportId and not exists ( select 1 from ar_activity a where a.GroupId = g.GroupId and a.reportid = g.reportid);";
+            "select g.GroupId from " + _tablePrefix + "Group g where g.reportid = @ReportId and not exists ( select 1 from " + _tablePrefix + "Activity a where a.GroupId = g.GroupId and a.reportid = g.reportid);";
     }
 
     public string UpdateGroupSql()
