@@ -116,7 +116,7 @@ namespace ManicTime.Client.Mtc.Linux
             }
             catch (Exception ex)
             {
-                Output.WriteLine(ex.ToString());
+                Output.WriteLine("{0}", ex.ToString());
             }
         }
 

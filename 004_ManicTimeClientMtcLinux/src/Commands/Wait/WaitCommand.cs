@@ -36,7 +36,7 @@ namespace ManicTime.Client.Mtc.Linux.Commands.Wait
             var waitCommandArgs = new WaitCommandArguments(args);
             if (!string.IsNullOrEmpty(waitCommandArgs.Error))
             {
-                Output.WriteLine(waitCommandArgs.Error);
+                Output.WriteLine("{0}", waitCommandArgs.Error);
                 // Argument errors return no process, so nothing is started.
                 return new CommandResult(null, true);
             }
