@@ -25,7 +25,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
 
     public async Task<Stream> OpenFileReadStreamAsync(string path, CancellationToken cancellationToken)
     {
-      AsserPathValid(path);
+      AssertPathValid(path);
       
       await TaskHelper.ForceYielding();
 
@@ -43,7 +43,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
 
     public async Task<Stream> OpenFileWriteStreamAsync(string path, CancellationToken cancellationToken)
     {
-      AsserPathValid(path);
+      AssertPathValid(path);
 
       await TaskHelper.ForceYielding();
 
@@ -59,7 +59,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
 
     public async Task DeleteDirectoryAsync(string path, DeleteDirectoryCondition condition, CancellationToken cancellationToken)
     {
-      AsserPathValid(path);
+      AssertPathValid(path);
 
       await TaskHelper.ForceYielding();
 
@@ -85,7 +85,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
 
     public async Task DeleteFileAsync(string path, CancellationToken cancellationToken)
     {
-      AsserPathValid(path);
+      AssertPathValid(path);
 
       await TaskHelper.ForceYielding();
 
@@ -102,7 +102,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
     public async IAsyncEnumerable<string> GetDirectoriesAsync(string path,
                                                     [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-      AsserPathValid(path);
+      AssertPathValid(path);
 
       await TaskHelper.ForceYielding();
 
@@ -126,7 +126,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
     public async IAsyncEnumerable<string> GetFilesAsync(string path,
                                               [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-      AsserPathValid(path);
+      AssertPathValid(path);
 
       await TaskHelper.ForceYielding();
 
@@ -146,7 +146,7 @@ namespace Shared.ScreenshotStorage.LocalDisk
       }
     }
 
-    static void AsserPathValid(string path)
+    static void AssertPathValid(string path)
     {
       if (!path.Contains("Screenshots") && path.Contains("Thumbnails"))
         throw new InvalidOperationException("Invalid path: " + path);

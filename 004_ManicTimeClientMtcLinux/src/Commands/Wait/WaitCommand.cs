@@ -55,15 +55,15 @@ namespace ManicTime.Client.Mtc.Linux.Commands.Wait
                 {
                     // The list is read again because processes may have exited since the loop
                     // check.
-                    var idsOfOngingProcesses =
+                    var idsOfOngoingProcesses =
                         Process.GetProcesses()
                             .Select(p => p.Id)
                             .Where(id => waitCommandArgs.ProcessIds.Contains(id))
                             .ToArray();
-                    if (idsOfOngingProcesses.Any())
+                    if (idsOfOngoingProcesses.Any())
                     {
                         Output.WriteLine("Waiting has timed out...");
-                        idsOfOngingProcesses.Each(id =>
+                        idsOfOngoingProcesses.Each(id =>
                         {
                             KillProcess(id);
                         });
